@@ -91,7 +91,7 @@ namespace ResolvacAgents
 
             mySearcher.SearchRoot = entry;
 
-            mySearcher.Filter = "(&(objectClass=contact) (mail=" + EscapeLdapFilterValue(emailaddress) + "))";
+            mySearcher.Filter = "(&(objectClass=contact)(mail=" + EscapeLdapFilterValue(emailaddress) + "))";
             mySearcher.PropertiesToLoad.Add("displayName");
 
             SearchResult result = null;
