@@ -1,10 +1,35 @@
+using System.IO;
+using System.Text;
 using Microsoft.Exchange.Data.Transport;
+using Microsoft.Exchange.Data.Transport.Email;
 using ResolvacAgents;
 using Xunit;
 
 // Needs the directory stand-in started with its sample: stubs/directory/start
 public class ResolvacAgentTests
 {
+    private const string Message = "From: \"Old \\\"Nick\\\" Name\" <alice@partner.test>\nSubject: Figures\nX-OriginalFrom: forged <x@y.test>\n\nHello\n";
+
+    /// <summary>
+    /// Does the host's part as the example does: registers the sender when a type is given and
+    /// runs the message through an agent from ResolvacFactory.
+    /// </summary>
+    private static string Pass(string eml, RecipientType? type)
+    {
+        EmailMessage message = EmailMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(eml)));
+        SmtpServer server = new SmtpServer();
+        RoutingAddress from = new RoutingAddress(message.From.SmtpAddress);
+        if (type != null)
+        {
+            server.AddressBook.Add(from, type.Value);
+        }
+
+        new ResolvacFactory().CreateAgent(server).RaiseEndOfData(new MailItem(from, message));
+        MemoryStream output = new MemoryStream();
+        message.WriteTo(output);
+        return Encoding.ASCII.GetString(output.ToArray());
+    }
+
     private static ResolvacAgent NewAgent()
     {
         return (ResolvacAgent)new ResolvacFactory().CreateAgent(new SmtpServer());
@@ -22,5 +47,31 @@ public class ResolvacAgentTests
     {
         Assert.Equal("Star Contact", NewAgent().GetContactDisplayName("a*b@partner.test"));
         Assert.Equal("", NewAgent().GetContactDisplayName("a*@partner.test"));
+    }
+
+    [Fact]
+    public void RewritesContactSender()
+    {
+        string output = Pass(Message, RecipientType.Contact);
+        Assert.Contains("From: Alice Partner <alice@partner.test>\n", output);
+        Assert.Contains("X-OriginalFrom: \"Old \\\"Nick\\\" Name\" <alice@partner.test>\n", output);
+        Assert.DoesNotContain("forged", output);
+        Assert.Contains("Subject: [Resolvac DEMO] Figures\n", output);
+    }
+
+    [Theory]
+    [InlineData("alice@partner.test", RecipientType.User)]
+    [InlineData("alice@partner.test", null)]
+    [InlineData("carol@partner.test", RecipientType.Contact)]
+    public void LeavesMessageUnchangedUnlessDirectoryContact(string sender, RecipientType? type)
+    {
+        string eml = Message.Replace("alice@partner.test", sender);
+        Assert.Equal(eml, Pass(eml, type));
+    }
+
+    [Fact]
+    public void KeepsOnlyAddressWithoutDisplayName()
+    {
+        Assert.Contains("X-OriginalFrom: <alice@partner.test>\n", Pass("From: alice@partner.test\nSubject: Hi\n\nx\n", RecipientType.Contact));
     }
 }
