@@ -14,11 +14,11 @@ public class ResolvacAgentTests
     /// Does the host's part as the example does: registers the sender when a type is given and
     /// runs the message through an agent from ResolvacFactory.
     /// </summary>
-    private static string Pass(string eml, RecipientType? type)
+    private static string Pass(string eml, string sender, RecipientType? type)
     {
         EmailMessage message = EmailMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(eml)));
         SmtpServer server = new SmtpServer();
-        RoutingAddress from = new RoutingAddress(message.From.SmtpAddress);
+        RoutingAddress from = new RoutingAddress(sender);
         if (type != null)
         {
             server.AddressBook.Add(from, type.Value);
@@ -40,6 +40,7 @@ public class ResolvacAgentTests
     {
         Assert.Equal("Alice Partner", NewAgent().GetContactDisplayName("alice@partner.test"));
         Assert.Equal("", NewAgent().GetContactDisplayName("nobody@partner.test"));
+        Assert.Equal("", NewAgent().GetContactDisplayName("nameless@partner.test"));
     }
 
     [Fact]
@@ -52,7 +53,7 @@ public class ResolvacAgentTests
     [Fact]
     public void RewritesContactSender()
     {
-        string output = Pass(Message, RecipientType.Contact);
+        string output = Pass(Message, "alice@partner.test", RecipientType.Contact);
         Assert.Contains("From: Alice Partner <alice@partner.test>\n", output);
         Assert.Contains("X-OriginalFrom: \"Old \\\"Nick\\\" Name\" <alice@partner.test>\n", output);
         Assert.DoesNotContain("forged", output);
@@ -66,12 +67,18 @@ public class ResolvacAgentTests
     public void LeavesMessageUnchangedUnlessDirectoryContact(string sender, RecipientType? type)
     {
         string eml = Message.Replace("alice@partner.test", sender);
-        Assert.Equal(eml, Pass(eml, type));
+        Assert.Equal(eml, Pass(eml, sender, type));
+    }
+
+    [Fact]
+    public void LeavesMessageWithoutFromUnchanged()
+    {
+        Assert.Equal("Subject: Hi\n\nx\n", Pass("Subject: Hi\n\nx\n", "alice@partner.test", RecipientType.Contact));
     }
 
     [Fact]
     public void KeepsOnlyAddressWithoutDisplayName()
     {
-        Assert.Contains("X-OriginalFrom: <alice@partner.test>\n", Pass("From: alice@partner.test\nSubject: Hi\n\nx\n", RecipientType.Contact));
+        Assert.Contains("X-OriginalFrom: <alice@partner.test>\n", Pass("From: alice@partner.test\nSubject: Hi\n\nx\n", "alice@partner.test", RecipientType.Contact));
     }
 }

@@ -43,6 +43,7 @@ namespace ResolvacAgents
         {
             DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
             string defaultNamingContext = (string)rootDSE.Properties["defaultNamingContext"][0];
+            rootDSE.Dispose();
 
             DirectoryEntry entry = new DirectoryEntry("LDAP://" + defaultNamingContext);
             entry.AuthenticationType = AuthenticationTypes.Secure;
@@ -81,7 +82,7 @@ namespace ResolvacAgents
 
         /// <summary>
         /// Returns the first matching contact's displayName, or an empty string when nothing
-        /// matches or the search throws.
+        /// matches, the contact has no displayName or the search throws.
         /// </summary>
         public string GetContactDisplayName(string emailaddress)
         {
@@ -102,8 +103,10 @@ namespace ResolvacAgents
                 result = mySearcher.FindOne();
             }
             catch { }
+            mySearcher.Dispose();
+            entry.Dispose();
 
-            if (result != null)
+            if (result != null && result.Properties.Contains("displayname"))
             {
                 // Result property names are matched without regard to case, so "displayname" finds
                 // the loaded "displayName".
@@ -170,7 +173,7 @@ namespace ResolvacAgents
                             catch{
                             }
 
-                            if (message != null)
+                            if (message != null && message.From != null)
                             {
 
                                 // get makes the original headers accessible
