@@ -159,8 +159,7 @@ namespace ResolvacAgents
                     
                     if (knownmail != "")
                     {
-                        string displayname = "";
-                        displayname = GetContactDisplayName(knownmail);
+                        string displayname = GetContactDisplayName(knownmail);
 
                         if (displayname != "")
                         {
